@@ -351,12 +351,10 @@ namespace AldaVo
         {
             try
             {
-                using (var listener = new TcpListener(IPAddress.Loopback, port))
-                {
-                    listener.Start();
-                    listener.Stop();
-                    return true;
-                }
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
+                return true;
             }
             catch { return false; }
         }
