@@ -63,7 +63,7 @@ namespace AldaVo
             if (!File.Exists(setupFlag))
                 buri = $"http://127.0.0.1:{_serviceManager.ApachePort}/install/setup.php";
 
-            Process.Start(new ProcessStartInfo { FileName = buri, UseShellExecute = true });
+            Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = buri, UseShellExecute = true });
         }
 
         private void OnRestartClick(object sender, EventArgs e)

@@ -1,0 +1,1 @@
+<?php echo "Brisadex POS: setup page (stand-in for the web app installer)";

@@ -1,0 +1,1 @@
+<?php echo "Brisadex POS: login page (stand-in for the web app)";
