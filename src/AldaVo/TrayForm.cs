@@ -58,12 +58,12 @@ namespace AldaVo
 
         private void OnOpenClick(object sender, EventArgs e)
         {
-            var buri = $"http://127.0.0.1:{_serviceManager.ApachePort}/login.php";
+            var url = $"http://127.0.0.1:{_serviceManager.ApachePort}/login.php";
             var setupFlag = Path.Combine(AppPaths.DataDir, "setup_complete.flag");
             if (!File.Exists(setupFlag))
-                buri = $"http://127.0.0.1:{_serviceManager.ApachePort}/install/setup.php";
+                url = $"http://127.0.0.1:{_serviceManager.ApachePort}/install/setup.php";
 
-            Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = buri, UseShellExecute = true });
+            Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = url, UseShellExecute = true });
         }
 
         private void OnRestartClick(object sender, EventArgs e)
