@@ -170,7 +170,7 @@ namespace AldaVo
                 Log("Database and user created successfully");
 
                 var creds = new { host = "127.0.0.1", port = MariaDbPort, user = dbUser, password = dbPassword, database = dbName };
-                File.WriteAllText(AppPaths.DbCredentialsFile, JsonConvert.SerializeObject(creds, Newtonsoft.Json.Formatting.Indented));
+                File.WriteAllText(AppPaths.DbCredentialsFile, JsonConvert.SerializeObject(creds, Formatting.Indented));
                 Log("Database initialized successfully");
                 return true;
             }

@@ -34,9 +34,9 @@ namespace AldaVo
                 if (File.Exists(iconPath))
                     _trayIcon.Icon = new Icon(iconPath);
                 else
-                    _trayIcon.Icon = System.Drawing.SystemIcons.Application;
+                    _trayIcon.Icon = SystemIcons.Application;
             }
-            catch { _trayIcon.Icon = System.Drawing.SystemIcons.Application; }
+            catch { _trayIcon.Icon = SystemIcons.Application; }
 
             var contextMenu = new ContextMenuStrip();
             contextMenu.Items.Add("Open Brisadex", null, OnOpenClick);
@@ -140,7 +140,7 @@ namespace AldaVo
             catch (Exception ex)
             {
                 var logFile = Path.Combine(AppPaths.LogsDir, "launcher.log");
-                System.IO.File.AppendAllText(logFile, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Shutdown error: {ex.Message}\n");
+                File.AppendAllText(logFile, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Shutdown error: {ex.Message}\n");
             }
             _trayIcon.Dispose();
             Application.Exit();
